@@ -161,7 +161,7 @@ namespace WelsaNor.Droid
             }
 
             //Stop service
-            if (App.Instance.LocationService != null)
+            if (locationServiceConnection.Binder != null)
             {
                 Log.Debug(LogTag, "Stopping the LocationService");
                 App.Instance.LocationService.StopSelf();

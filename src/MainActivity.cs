@@ -190,7 +190,7 @@ namespace WelsaNor.Droid
                         {
                             location.Speed * (now - App.Instance.LocationLastUpdatedUtc).TotalSeconds >= 1.0, // send at least every 2 seconds
                             now - TimeSpan.FromSeconds(2) >= App.Instance.LocationLastUpdatedUtc
-                        }.Any();
+                        }.Any(send => send);
 
                     if (sendLocation) App.Instance.LocationLastUpdatedUtc = now;
                 }
