@@ -34,11 +34,13 @@ namespace Android.App
     public class Activity : Context
     {
         View content;
+
         public Activity() { FragmentManager = new FragmentManager(this); }
 
         public FragmentManager FragmentManager { get; }
         public LayoutInflater LayoutInflater { get; } = new();
         public MenuInflater MenuInflater { get; } = new();
+
         protected internal virtual void OnCreate(Bundle savedInstanceState) { }
         protected internal virtual void OnResume() { }
         protected internal virtual void OnPause() { }
@@ -47,6 +49,7 @@ namespace Android.App
         public virtual void OnBackPressed() { }
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults) { }
         public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
+
         public void SetContentView(int layoutResID) => content = LayoutInflater.Inflate(layoutResID, null, false);
         public T FindViewById<T>(int id) where T : View => content?.FindViewById<T>(id);
         public void StartActivityForResult(Intent intent, int requestCode) => Instrumentation.Current.StartedActivities.Add((intent, requestCode));
