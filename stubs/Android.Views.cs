@@ -52,6 +52,7 @@ namespace Android.Views
     {
         readonly List<IMenuItem> items = new();
         internal Action<IMenuItem> ItemSelected;
+
         internal void Add(int id) => items.Add(new MenuItem(id));
         public IMenuItem FindItem(int id) => items.FirstOrDefault(i => i.ItemId == id);
 
@@ -106,6 +107,7 @@ namespace Android.Views
     public class ViewGroup : View
     {
         readonly List<View> children = new();
+
         public void AddView(View child) => children.Add(child);
         internal override View FindViewTraversal(int id) => base.FindViewTraversal(id) ?? children.Select(c => c.FindViewTraversal(id)).FirstOrDefault(v => v != null);
     }
@@ -150,6 +152,7 @@ namespace Android.Support.V4.Widget
         public const int LockModeLockedClosed = 1;
 
         Android.Views.View openDrawer;
+
         public interface IDrawerListener { }
 
         public int DrawerLockMode { get; private set; }

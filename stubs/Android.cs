@@ -88,6 +88,7 @@ namespace Android.Content
         public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
         public const string CategoryHome = "android.intent.category.HOME";
+
         public Intent() { }
         public Intent(string action) { Action = action; }
         public Intent(Context packageContext, Type type) { Component = new ComponentName(type); }
@@ -107,6 +108,7 @@ namespace Android.Content
     public class Context : Java.Lang.Object
     {
         public const string LocationService = "location";
+
         static Instrumentation Host => Instrumentation.Current;
         public Context BaseContext => this;
         public Java.Lang.Object GetSystemService(string name) => name == LocationService ? Host.LocationManager : null;
@@ -195,8 +197,10 @@ namespace Android.Locations
     public class LocationManager : Java.Lang.Object
     {
         public const string GpsProvider = "gps";
+
         readonly HashSet<string> enabled = new();
         readonly ConcurrentDictionary<ILocationListener, string> listeners = new();
+
         public bool IsProviderEnabled(string provider) => enabled.Contains(provider);
         public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener) => listeners[listener] = provider;
         public void RemoveUpdates(ILocationListener listener) => listeners.TryRemove(listener, out _);
