@@ -154,7 +154,7 @@ namespace WelsaNor.Droid
             Log.Debug(LogTag, "StopLocationService");
 
             //Unbind
-            if (locationServiceConnection != null)
+            if (Instance.IsLocationRunning)
             {
                 Log.Debug(LogTag, "Unbinding from LocationService");
                 Application.Context.UnbindService(locationServiceConnection);

@@ -13,9 +13,9 @@ namespace WelsaNor.Droid
 
         private void OnActivityResult(int requestCode, Android.App.Result resultCode, Android.Content.Intent data)
         {
-            if (data != null && requestCode == FILECHOOSER_RESULTCODE)
+            if (requestCode == FILECHOOSER_RESULTCODE)
             {
-                if (mUploadMessage == null || data == null)
+                if (mUploadMessage == null)
                     return;
 
                 mUploadMessage.OnReceiveValue(FileChooserParams.ParseResult((int)resultCode, data));

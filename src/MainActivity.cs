@@ -179,7 +179,7 @@ namespace WelsaNor.Droid
                 if ((bool)e.Location.IsFromMockProvider)
                     return;
 
-                var locationWKT = $"POINT({location.Latitude} {location.Longitude})";
+                var locationWKT = FormattableString.Invariant($"POINT({location.Latitude} {location.Longitude})");
 
                 var sendLocation = false;
                 var now = DateTime.UtcNow;

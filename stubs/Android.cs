@@ -128,7 +128,7 @@ namespace Android.Content
             return true;
         }
 
-        public void UnbindService(IServiceConnection conn) => Host.Connections.TryRemove(conn, out _);
+        public void UnbindService(IServiceConnection conn) => _ = Host.Connections.TryRemove(conn, out _) ? conn : throw new ArgumentException("Service not registered");
     }
 }
 

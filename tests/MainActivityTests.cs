@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using Android;
 using Android.App;
 using Android.Content;
@@ -165,6 +166,7 @@ public class MainActivityTests : IDisposable
         CookieManager.Instance.SetCookie(Site, "refresh_token=r");
         Launch(permission: true, gps: true);
         App.Instance.LocationLastUpdatedUtc = DateTime.MinValue;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         using var sent = new SentRequests();
 
         Fix(1, 1, mock: true);
@@ -174,7 +176,7 @@ public class MainActivityTests : IDisposable
         Assert.Equal($"POST {Site}/api/userlocations", $"{request.Method} {request.RequestUri}");
         Assert.Equal("access_token=a; refresh_token=r", request.Headers.GetValues("cookie").Single());
         Assert.Equal(Site + "/spa/", request.Headers.Referrer.ToString());
-        Assert.Matches(@"^\[{""Location"":""POINT\(59.5 10.25\)"",""Timestamp"":""[-:.\dTZ]+""}]$", await request.Content.ReadAsStringAsync());
+        Assert.Matches(@"^\[{""Location"":""POINT\(59\.5 10\.25\)"",""Timestamp"":""[-:.\dTZ]+""}]$", await request.Content.ReadAsStringAsync());
 
         // within 2 seconds at speed 0, then without both tokens
         Fix(1, 2);
@@ -241,7 +243,8 @@ public class MainActivityTests : IDisposable
         var (intent, requestCode) = Assert.Single(host.StartedActivities);
         Assert.Equal((Intent.ActionGetContent, 1), (intent.Action, requestCode));
         host.SendActivityResult(activity, 1, Result.Canceled, null);
-        Assert.Empty(callback);
+        Assert.Null(Assert.Single(callback));
+        callback.Clear();
 
         WebView.WebChromeClient.OnShowFileChooser(WebView, callback, new WebChromeClient.FileChooserParams());
         host.SendActivityResult(activity, 1, Result.Ok, file);
