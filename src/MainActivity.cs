@@ -7,7 +7,6 @@ using Android.Net;
 using Android.Graphics;
 using System;
 using System.Linq;
-using Android.Net.Wifi;
 using Android.Content;
 using Android.Support.V7.App;
 using Android.App;

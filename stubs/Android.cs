@@ -157,11 +157,6 @@ namespace Android.Net
     }
 }
 
-namespace Android.Net.Wifi
-{
-    public class WifiManager : Java.Lang.Object { }
-}
-
 namespace Android.Graphics
 {
     public class Bitmap : Java.Lang.Object { }
