@@ -46,8 +46,7 @@ namespace WelsaNor.Droid
 
         public static bool CheckOrRequestLocation(Context context, Activity activity, bool request = true)
         {
-            var hasPermission = false;
-            hasPermission = CheckOrRequestPermission(context, activity, Permissions.AccessFineLocation, request);
+            var hasPermission = CheckOrRequestPermission(context, activity, Permissions.AccessFineLocation, request);
             if (hasPermission)
                 hasPermission = CheckOrRequestLocationProviderEnabled(context, activity, request);
             return hasPermission;

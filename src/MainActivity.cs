@@ -175,7 +175,7 @@ namespace WelsaNor.Droid
                 if (MainView == null)
                     return;
 
-                if ((bool)e.Location.IsFromMockProvider)
+                if (e.Location.IsFromMockProvider)
                     return;
 
                 var locationWKT = FormattableString.Invariant($"POINT({location.Latitude} {location.Longitude})");
