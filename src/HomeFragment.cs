@@ -16,9 +16,9 @@ namespace WelsaNor.Droid
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            var fragment = inflater.Inflate(Resource.Layout.home_fragment, container, false);
+            var view = inflater.Inflate(Resource.Layout.home_fragment, container, false);
 
-            var webview = fragment.FindViewById<WebView>(Resource.Id.webView);
+            var webview = view.FindViewById<WebView>(Resource.Id.webView);
             if (webview != null)
             {
                 webview.SetBackgroundColor(new Color(69, 53, 148));
@@ -36,7 +36,7 @@ namespace WelsaNor.Droid
                 webview.LoadUrl(App.Instance.InitialUrl);
             }
 
-            return fragment;
+            return view;
         }
     }
 }
