@@ -146,7 +146,7 @@ namespace WelsaNor.Droid
                 var grant = GetPermissionGrant(Manifest.Permission.AccessFineLocation, permissions, grantResults);
                 if (grant == Permission.Granted)
                 {
-                    //Try to start location service - again - app google the GPS Provider is enabled and that the service started
+                    //Try to start location service - again - and check that the GPS Provider is enabled and that the service started
                     App.TryStartLocationService(this.BaseContext, this);
                 }
             }
@@ -187,8 +187,8 @@ namespace WelsaNor.Droid
                     sendLocation =
                         new[]
                         {
-                            location.Speed * (now - App.Instance.LocationLastUpdatedUtc).TotalSeconds >= 1.0, // send at least every 2 seconds
-                            now - TimeSpan.FromSeconds(2) >= App.Instance.LocationLastUpdatedUtc
+                            location.Speed * (now - App.Instance.LocationLastUpdatedUtc).TotalSeconds >= 1.0,
+                            now - TimeSpan.FromSeconds(2) >= App.Instance.LocationLastUpdatedUtc // send at least every 2 seconds
                         }.Any(send => send);
 
                     if (sendLocation) App.Instance.LocationLastUpdatedUtc = now;
